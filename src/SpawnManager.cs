@@ -20,7 +20,8 @@ internal static class SpawnManager
         Transform player = CompanionManager.PlayerTransform();
         if (player == null) return;
         _checked = true;
-        if (!IsAfter(LevelId.Best(), Cfg.SpawnAfterLevel) || CompanionManager.HasAnyGabriel()) return;
+        string level = LevelId.Best();
+        if (!IsAfter(level, Cfg.SpawnAfterLevel) || CompanionManager.HasAnyGabriel()) return;
 
         string[] keys = (Cfg.PrefabKeys ?? "").Split(',');
         int index = Cfg.SpawnGabrielSecond ? 1 : 0;
@@ -33,7 +34,7 @@ internal static class SpawnManager
         }
         GameObject companion = UnityEngine.Object.Instantiate(prefab);
         companion.transform.position = player.position + player.forward * Cfg.SpawnDistance;
-        FriendlyGabrielPlugin.Log.LogInfo($"Spawned companion {prefab.name} in '{LevelId.Best()}'");
+        FriendlyGabrielPlugin.Log.LogInfo($"Spawned companion {prefab.name} in '{level}'");
     }
 
     // Compared by layer, then number.

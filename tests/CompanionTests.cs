@@ -86,34 +86,31 @@ public class CompanionTests : GameTest
         Assert.Contains("Unknown enemy type in ignore list: Nobody", GameFixture.Log.ToString());
     }
 
-    [Fact]
-    public void ImmortalCompanionsTakeNoDamageAndAreRevived()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void OnlyAnImmortalFormIsSparedDamage(bool secondIsFriendly)
     {
+        Cfg.SecondGabriel = secondIsFriendly;
         Host.LoadLevel("3-2");
         EnemyIdentifier second = Host.Enemy("Gabriel Second", EnemyType.GabrielSecond, new Vector3(5, 0, 0));
         Engine.Step();
         Host.Boss.DeliverDamage(50);
         second.DeliverDamage(50);
         Assert.Equal(500, Host.Boss.health);
-        Assert.Equal(500, second.health);
+        Assert.Equal(secondIsFriendly ? 500 : 50, second.health);
+    }
+
+    [Fact]
+    public void AKilledCompanionIsRevivedOnlyWhileImmortal()
+    {
+        Host.LoadLevel("3-2");
+        Engine.Step();
         Host.Boss.dead = true;
         Host.Boss.health = 0;
         Engine.Step();
         Assert.False(Host.Boss.dead);
         Assert.Equal(500, Host.Boss.health);
-    }
-
-    [Fact]
-    public void DamageLandsOnAFormThatIsNotImmortal()
-    {
-        Cfg.SecondGabriel = false;
-        Host.LoadLevel("3-2");
-        EnemyIdentifier second = Host.Enemy("Gabriel Second", EnemyType.GabrielSecond, new Vector3(5, 0, 0));
-        Engine.Step();
-        Host.Boss.DeliverDamage(50);
-        second.DeliverDamage(50);
-        Assert.Equal(500, Host.Boss.health);
-        Assert.Equal(50, second.health);
         Cfg.Immortal = false;
         Host.Boss.DeliverDamage(500);
         Engine.Step();

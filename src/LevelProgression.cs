@@ -10,27 +10,24 @@ internal static class LevelProgression
 {
     private static string _level;
     private static bool _exitLevel;
-    private static bool _started;
-    private static float _startTime;
+    // Game time of the first companion tick in this scene, or null before it.
+    private static float? _startTime;
     private static bool _opened;
 
     public static void OnSceneLoaded()
     {
         _level = LevelId.Best(out string candidates);
         _exitLevel = IsListed(_level);
-        _started = _opened = false;
+        _startTime = null;
+        _opened = false;
         FriendlyGabrielPlugin.Log.LogInfo($"Level '{_level}' ({candidates}), exit level: {_exitLevel}");
     }
 
     public static void Tick(EnemyIdentifier eid)
     {
         if (!Cfg.OpenExitWithoutKill || !_exitLevel || _opened) return;
-        if (!_started)
-        {
-            _started = true;
-            _startTime = Time.time;
-        }
-        if (Time.time - _startTime < Cfg.OpenExitDelay) return;
+        _startTime ??= Time.time;
+        if (Time.time - _startTime.Value < Cfg.OpenExitDelay) return;
         _opened = true;
         FriendlyGabrielPlugin.Log.LogInfo($"Opening the exit of '{_level}' without killing {eid.enemyType}");
         eid.onDeath.Invoke();

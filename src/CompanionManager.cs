@@ -148,13 +148,13 @@ internal static class CompanionManager
         if (cache.Decoy == null)
             cache.Decoy = new GameObject("FriendlyGabriel_Decoy");
 
-        // The decoy is pushed along the flat player-to-companion direction, scaled by 40. If the
+        // The decoy sits 40 units out along the flat player-to-companion direction. If the
         // companion is almost directly above or below the player, that vector is near zero and the
         // companion's forward is used instead.
         Vector3 away = player != null ? self.position - player.position : self.forward;
         away = new Vector3(away.x, 0f, away.z);
         if (Vector3.Distance(away, Vector3.zero) < 0.01f) away = self.forward;
-        cache.Decoy.transform.position = self.position + away * 40f;
+        cache.Decoy.transform.position = self.position + away.normalized * 40f;
 
         // The game holds the decoy by transform, so after one registration only its position needs
         // updating.

@@ -139,6 +139,8 @@ namespace UnityEngine
 
         public static Vector3 zero => default;
 
+        public Vector3 normalized => Distance(this, zero) > 1E-05f ? this * (1f / Distance(this, zero)) : zero;
+
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);

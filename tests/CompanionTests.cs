@@ -39,6 +39,7 @@ public class CompanionTests : GameTest
             Assert.True(gabriel.attackEnemies);
             Assert.True(gabriel.IsCurrentTargetFallback);
             Assert.True(Distance(gabriel.target.targetTransform, Host.Player) > Distance(gabriel, Host.Player));
+            Assert.InRange(Distance(gabriel.target.targetTransform, gabriel), 39f, 41f);
         }
     }
 

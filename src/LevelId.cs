@@ -63,13 +63,11 @@ internal static class LevelId
             // Looked up by name at runtime. Any failure yields null so the next source is tried.
             Type t = Game.GetType("SceneHelper");
             if (t == null) return null;
-            PropertyInfo pi = t.GetProperty("CurrentScene",
-                BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
+            PropertyInfo pi = t.GetProperty("CurrentScene", Static);
             // The property is tried before the field. A non-string value becomes null through
             // "as".
             if (pi != null) return pi.GetValue(null, null) as string;
-            FieldInfo fi = t.GetField("CurrentScene",
-                BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
+            FieldInfo fi = t.GetField("CurrentScene", Static);
             return fi != null ? fi.GetValue(null) as string : null;
         }
         catch
@@ -100,9 +98,7 @@ internal static class LevelId
 
             Type misType = Game.GetType("GetMissionName");
             MethodInfo gm = misType != null
-                ? misType.GetMethod("GetMission",
-                    BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static,
-                    null, new Type[] { typeof(int) }, null)
+                ? misType.GetMethod("GetMission", Static, null, new Type[] { typeof(int) }, null)
                 : null;
             return gm != null ? gm.Invoke(null, new object[] { levelNumber }) as string : null;
         }

@@ -50,7 +50,7 @@ internal static class CompanionManager
 
     private class Seen
     {
-        public Transform T;
+        public Transform Transform;
         public float Time;
     }
     /// <summary>
@@ -181,7 +181,7 @@ internal static class CompanionManager
     {
         int id = eid.GetInstanceID();
         if (!_seen.TryGetValue(id, out Seen s)) { s = new Seen(); _seen[id] = s; }
-        s.T = eid.transform;
+        s.Transform = eid.transform;
         // PlayerShouldBeProtected only counts entries stamped within the last second.
         s.Time = Time.time;
     }
@@ -199,9 +199,9 @@ internal static class CompanionManager
         float r = Mathf.Max(1f, Cfg.ProtectRadius);
         foreach (Seen s in _seen.Values)
         {
-            if (s.T == null) continue;
+            if (s.Transform == null) continue;
             if (Time.time - s.Time > 1f) continue;          // only recently seen
-            if (Vector3.Distance(s.T.position, pl.position) <= r) return true;
+            if (Vector3.Distance(s.Transform.position, pl.position) <= r) return true;
         }
         return false;
     }

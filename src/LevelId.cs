@@ -22,11 +22,11 @@ internal static class LevelId
     public static string Best(out string candidates)
     {
         string fromHelper = FromSceneHelper();
-        string fromStats  = FromStats(out int stNum);
+        string fromStats  = FromStats(out int levelNumber);
         string fromScene  = SceneManager.GetActiveScene().name;
         candidates =
             $"SceneHelper.CurrentScene='{fromHelper}', " +
-            $"StatsManager mission='{fromStats}' (levelNumber={stNum}), " +
+            $"StatsManager mission='{fromStats}' (levelNumber={levelNumber}), " +
             $"scene='{fromScene}'";
 
         // The first source containing a level token wins and is returned whole, for example "6-2:
